@@ -37,6 +37,8 @@ public sealed class AppSettings
     /// current account rather than an empty one.
     /// </summary>
     public string VerificationTaskName { get; set; } = DefaultVerificationTaskName();
+    /// <summary>Local start time of the scheduled check, "HH:mm".</summary>
+    public string VerificationStartTime { get; set; } = "03:00";
     public bool VerificationFull { get; set; }
     public bool VerificationRepair { get; set; }
 

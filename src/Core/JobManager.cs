@@ -16,6 +16,7 @@ public sealed class JobManager
     private readonly CliRunner _runner;
     private readonly object _lock = new();
     private CliJob? _activeJob;
+    private int _activeQueries;
 
     public JobManager(CliRunner runner)
     {
@@ -93,5 +94,16 @@ public sealed class JobManager
     /// <paramref name="arguments"/> are the CLI's subcommand arguments, no
     /// "--porcelain".
     /// </summary>
-    public CliJob StartQuery(IReadOnlyList<string> arguments) => _runner.Start(arguments);
+    public CliJob StartQuery(IReadOnlyList<string> arguments)
+    {
+        var job = _runner.Start(arguments);
+        Interlocked.Increment(ref _activeQueries);
+        _ = job.Completion.ContinueWith(
+            _ => Interlocked.Decrement(ref _activeQueries),
+            TaskScheduler.Default);
+        return job;
+    }
+
+    /// <summary>True while a job started by <see cref="StartQuery"/> is still running.</summary>
+    public bool HasActiveQueries => Volatile.Read(ref _activeQueries) > 0;
 }

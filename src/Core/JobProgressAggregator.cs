@@ -2,6 +2,23 @@ using System.Text.Json;
 
 namespace DriveArchiverGui.Core;
 
+public enum PhaseState
+{
+    Pending,
+    Active,
+    Done,
+}
+
+public enum JobOutcome
+{
+    Running,
+    Succeeded,
+    SucceededWithWarnings,
+    DamageFound,
+    Cancelled,
+    Failed,
+}
+
 public sealed class PhaseInfo
 {
     /// <summary>
@@ -97,6 +114,12 @@ public sealed class JobProgressAggregator
     public string CaptureArchiveDir { get; private set; } = "";
     public ulong RawCommitted { get; private set; }
 
+    /// <summary>The last non-empty archive ID that a capture-state event named.</summary>
+    public string CaptureArchiveId { get; private set; } = "";
+
+    /// <summary>The <c>license</c> event that refused the job; null when none did.</summary>
+    public LicenseEvent? LicenceRefusal { get; private set; }
+
     public bool ProtocolTooNew { get; private set; }
 
     public ResultEvent? Result { get; private set; }
@@ -146,7 +169,7 @@ public sealed class JobProgressAggregator
         ExitCode switch
         {
             null => JobOutcome.Running,
-            0 => ReadErrorCount > 0 ? JobOutcome.CompletedWithReadIssues : JobOutcome.Completed,
+            0 => ReadErrorCount > 0 ? JobOutcome.SucceededWithWarnings : JobOutcome.Succeeded,
             2 when ResultReportsDamage => JobOutcome.DamageFound,
             4 => JobOutcome.Cancelled,
             _ => JobOutcome.Failed,
@@ -222,6 +245,17 @@ public sealed class JobProgressAggregator
                 CaptureState = captureState.State;
                 CaptureArchiveDir = captureState.ArchiveDir;
                 RawCommitted = captureState.RawCommitted;
+                if (captureState.ArchiveId.Length > 0)
+                {
+                    CaptureArchiveId = captureState.ArchiveId;
+                }
+                return true;
+
+            case LicenseEvent license:
+                if (!license.AllowsNewArchive)
+                {
+                    LicenceRefusal = license;
+                }
                 return true;
 
             case LogEvent log:
