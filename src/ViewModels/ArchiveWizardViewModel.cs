@@ -36,9 +36,11 @@ public sealed class ArchiveWizardViewModel : ObservableObject
         AppSettings settings,
         Action<Action> dispatch,
         Action<string, IReadOnlyList<string>> startJob,
-        Action close)
+        Action close,
+        LicenseViewModel licence)
     {
         Drive = drive;
+        Licence = licence;
         _jobs = jobs;
         _settings = settings;
         _dispatch = dispatch;
@@ -64,6 +66,9 @@ public sealed class ArchiveWizardViewModel : ObservableObject
     }
 
     public DriveRowViewModel Drive { get; }
+
+    /// <summary>Shows the new-archive notice, as the drive list does.</summary>
+    public LicenseViewModel Licence { get; }
     public AsyncRelayCommand RunPreflightCommand { get; }
     public RelayCommand BrowseOutputCommand { get; }
     public RelayCommand StartCommand { get; }
@@ -601,6 +606,22 @@ public sealed class ArchiveWizardViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// Called when the wizard is shown: Start follows the job slot while the wizard is on screen.
+    /// Safe to call twice.
+    /// </summary>
+    public void Attach()
+    {
+        _jobs.ActiveJobChanged -= OnActiveJobChanged;
+        _jobs.ActiveJobChanged += OnActiveJobChanged;
+    }
+
+    /// <summary>Called when the wizard is hidden or replaced. Safe to call twice.</summary>
+    public void Detach() => _jobs.ActiveJobChanged -= OnActiveJobChanged;
+
+    private void OnActiveJobChanged(object? sender, EventArgs e)
+        => _dispatch(StartCommand.RaiseCanExecuteChanged);
+
     // ------------------------------------------------------- actions
 
     private void BrowseOutput()
@@ -702,83 +723,5 @@ public sealed class ArchiveWizardViewModel : ObservableObject
         // this screen.
         _startJob("Creating archive — " + Drive.Model, args);
         _close();
-    }
-}
-
-/// <summary>
-/// Indeterminate busy indicator with elapsed time. Administrator work can
-/// sit silent for a minute, and "is it hung?" is the first question users
-/// asked; elapsed seconds turn "working" into "60s, still working".
-/// Counting is local to this screen only, so nothing here resets live
-/// progress counters elsewhere.
-/// </summary>
-public sealed class BusyViewModel : ObservableObject
-{
-    private readonly System.Windows.Threading.DispatcherTimer _timer;
-    private DateTime _startedUtc;
-    private bool _isActive;
-    private string _label = "";
-    private string _detail = "";
-
-    public BusyViewModel()
-    {
-        _timer = new System.Windows.Threading.DispatcherTimer
-        {
-            Interval = TimeSpan.FromSeconds(1)
-        };
-        // The tick only re-reads ElapsedText. The start time itself is taken once, in Start.
-        _timer.Tick += (_, _) => OnPropertyChanged(nameof(ElapsedText));
-    }
-
-    public bool IsActive { get => _isActive; private set => SetProperty(ref _isActive, value); }
-
-    public string Label { get => _label; private set => SetProperty(ref _label, value); }
-
-    public string Detail
-    {
-        get => _detail;
-        private set
-        {
-            if (SetProperty(ref _detail, value)) OnPropertyChanged(nameof(HasDetail));
-        }
-    }
-
-    public bool HasDetail => _detail.Length > 0;
-
-    public string ElapsedText
-    {
-        get
-        {
-            if (!IsActive) return "";
-            // Elapsed time is truncated to whole seconds. Under one second nothing is shown, so a
-            // quick check does not flash "0s".
-            int seconds = (int)(DateTime.UtcNow - _startedUtc).TotalSeconds;
-            return seconds < 1 ? "" : $"{seconds}s";
-        }
-    }
-
-    public void Start(string label, string detail = "")
-    {
-        _startedUtc = DateTime.UtcNow;
-        Label = label;
-        Detail = detail;
-        IsActive = true;
-        // Raised straight away so any text left over from the previous run is cleared before the
-        // first tick.
-        OnPropertyChanged(nameof(ElapsedText));
-        _timer.Start();
-    }
-
-    // A short instruction that fits one line; the long warning stays as
-    // the initial detail.
-    public void Update(string detail) => Detail = detail;
-
-    public void Stop()
-    {
-        _timer.Stop();
-        IsActive = false;
-        // Raised after IsActive turns false so the bound text becomes empty rather than freezing
-        // on the last count.
-        OnPropertyChanged(nameof(ElapsedText));
     }
 }

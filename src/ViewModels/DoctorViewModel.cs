@@ -18,6 +18,11 @@ public sealed class DoctorViewModel : ObservableObject
         // The button runs the unscoped check. Scoped runs call RunAsync directly with a drive
         // number or output folder.
         RunCommand = new AsyncRelayCommand(() => RunAsync(null, null), () => !IsRunning);
+        // The rows' restart reads the job slot, so it is re-raised when a job starts or ends.
+        _jobs.ActiveJobChanged += (_, _) => _dispatch(() =>
+        {
+            foreach (var row in Checks) row.RestartAsAdministratorCommand.RaiseCanExecuteChanged();
+        });
     }
 
     public ObservableCollection<CheckRowViewModel> Checks { get; } = new();

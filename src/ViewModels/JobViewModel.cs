@@ -56,7 +56,7 @@ public sealed partial class JobViewModel : ObservableObject
             () => LicenseViewModel.OpenPurchasePage(LicenceRefusal?.PurchaseUrl ?? ""));
         // The constructor starts the event loop without awaiting it, so it returns at once. Every
         // state change from that loop reaches this object through _dispatch.
-        ConsumeAsync();
+        _ = ConsumeAsync();
     }
 
     /// <summary>Fires when the running job completes (any outcome).</summary>
@@ -214,6 +214,7 @@ public sealed partial class JobViewModel : ObservableObject
     /// one built once Completion is known.
     /// </summary>
     public bool IsRunning => !_agg.ExitCode.HasValue;
+    public bool IsFinished => !IsRunning;
     public bool IsFailed => Outcome == JobOutcome.Failed;
     public bool IsDamageFound => Outcome == JobOutcome.DamageFound;
     public JobOutcome Outcome => _agg.Outcome;

@@ -869,6 +869,8 @@ public sealed class LicenseViewModel : ObservableObject
             // Re-read the settings so a failed check can still show when the
             // last recorded check took place.
             var settings = await _settingsQuery(null).ConfigureAwait(false);
+            // Only a real answer moves the last check; an answer that it could not check does not.
+            bool answered = result?.Status is "up-to-date" or "update-available";
             _dispatch(() =>
             {
                 ApplyUpdateResult(result);
@@ -877,15 +879,15 @@ public sealed class LicenseViewModel : ObservableObject
                     // A successful check shows the local time now in the short "g" format. A
                     // failed one shows the last recorded check if the file has one, else "check
                     // failed".
-                    LastUpdateCheck = result is null && settings.LastUpdateCheck.Length > 0
+                    LastUpdateCheck = !answered && settings.LastUpdateCheck.Length > 0
                         ? settings.LastUpdateCheck
-                        : result is not null
+                        : answered
                             ? DateTimeOffset.Now.ToLocalTime().ToString("g")
                             : "check failed";
                 }
                 else
                 {
-                    LastUpdateCheck = result is not null
+                    LastUpdateCheck = answered
                         ? DateTimeOffset.Now.ToLocalTime().ToString("g")
                         : "check failed";
                 }

@@ -39,10 +39,8 @@ public sealed class MainViewModel : ObservableObject
         LicenseSection = new LicenseViewModel(
             Jobs,
             dispatch,
-            openLicenseSettingsKeepingWizard: OpenLicenceSettingsKeepingWizard,
-            onAssistanceEnabled: null,
-            onPreflightRefreshNeeded: null,
-            goToCreate: () => SelectSection(CreateSectionName));
+            openLicenceSettings: OpenLicenceSettingsKeepingWizard,
+            returnToWizard: () => SelectSection(CreateSectionName));
 
         DrivesSection = new DrivesViewModel(
             Jobs,
@@ -50,7 +48,7 @@ public sealed class MainViewModel : ObservableObject
             onArchiveRequested: OpenWizard,
             // Guide the user to the Inspect drive section.
             onInspectRequested: () => SelectSection("Inspect drive"),
-            onHelpRequested: () => SelectSection("Troubleshooting"))
+            onTroubleshootRequested: () => SelectSection("Troubleshooting"))
         { Licence = LicenseSection };
         LibrarySection = new LibraryViewModel(Jobs, settings, dispatch, StartHeavyJob);
         MountsSection = new MountsViewModel(settings, StartHeavyJob);
@@ -80,6 +78,8 @@ public sealed class MainViewModel : ObservableObject
             if (Jobs.IsBusy) return;
             ElevationHelper.RestartAsAdministrator();
         }, () => !IsElevated && !Jobs.IsBusy);
+        // The restart's availability follows the job slot, which changes on a pool thread.
+        Jobs.ActiveJobChanged += (_, _) => _dispatch(RestartAsAdministratorCommand.RaiseCanExecuteChanged);
 
         // Not awaited: the drive list loads in the background while the window opens.
         _ = DrivesSection.RefreshAsync();
@@ -285,8 +285,8 @@ public sealed class MainViewModel : ObservableObject
         try { job = Jobs.StartHeavy(args); }
         catch (InvalidOperationException e) { MessageBox.Show(e.Message, "ArchiveHive", MessageBoxButton.OK, MessageBoxImage.Information); return; }
 
-        var vm = new JobViewModel(job, title, _dispatch, licenseSelectSafety: null,
-            showLicenceRefusalAsPreflightStatus: originatingWizard != null);
+        var vm = new JobViewModel(job, title, _dispatch, onFinished: null,
+            canReviewBestEffort: originatingWizard != null);
         // The retry reuses the same title, callback and wizard. It uses the offline-retry
         // arguments when the job supplies them, otherwise the original ones.
         vm.RetrySourceOfflineRequested += (_, _) =>

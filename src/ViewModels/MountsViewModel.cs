@@ -168,7 +168,7 @@ public sealed class MountsViewModel : ObservableObject
         }
         _startJob("Build file-search index — " + row.ArchiveName,
             new List<string> { "index-files", row.Record.ArchiveDir, drive },
-            onFinished: null);
+            null);
     }
 
     /// <summary>Run an <c>unmount</c> job; the tracking entry is removed when it exits with code 0.</summary>
@@ -176,7 +176,7 @@ public sealed class MountsViewModel : ObservableObject
     {
         _startJob("Unmount — " + row.ArchiveName,
             new List<string> { "unmount", row.Record.VhdPath },
-            onFinished: vm => { if (vm.ExitCode == 0) RemoveTracking(row); });
+            vm => { if (vm.ExitCode == 0) RemoveTracking(row); });
     }
 
     /// <summary>After confirmation, removes the tracking entry only; it never detaches or deletes anything.</summary>
