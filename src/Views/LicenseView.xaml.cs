@@ -1,14 +1,24 @@
+using System.Diagnostics;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 
 namespace DriveArchiverGui.Views;
 
 public partial class LicenseView : UserControl
 {
     /// <summary>
-    /// Code-behind only loads the XAML; the view has no logic here.
+    /// Code-behind loads the XAML and opens the release notes link.
     /// </summary>
     public LicenseView()
     {
         InitializeComponent();
+    }
+
+    /// <summary>A Hyperlink outside a navigation host opens nothing itself: the shell opens
+    /// the release notes in the default browser.</summary>
+    private void OnReleaseNotesRequested(object sender, RequestNavigateEventArgs e)
+    {
+        Process.Start(new ProcessStartInfo { FileName = e.Uri.AbsoluteUri, UseShellExecute = true });
+        e.Handled = true;
     }
 }
