@@ -186,6 +186,28 @@ public sealed class PreservationRecord
         }
     }
 
+    /// <summary>
+    /// Folds the verification history into this machine's copies: a line of this archive sets the
+    /// result of the copy at its folder (path ignoring case) when it is newer than the recorded one.
+    /// </summary>
+    public void ApplyHistory(IEnumerable<string> lines, string machine)
+    {
+        foreach (var entry in VerificationHistory.Parse(lines).Where(e => e.ArchiveId == ArchiveId && e.Machine == machine))
+        {
+            foreach (var copy in Copies.Where(c => c.Machine == machine && string.Equals(c.Path, entry.Archive, StringComparison.OrdinalIgnoreCase)))
+            {
+                if (copy.CheckedUtc.Length == 0
+                    || DateTimeOffset.Parse(copy.CheckedUtc, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind) < entry.Utc)
+                {
+                    copy.CheckedUtc = entry.Utc.ToString("O", CultureInfo.InvariantCulture);
+                    copy.Outcome = entry.Outcome;
+                    // Validate refuses fields over 32768 characters.
+                    copy.Detail = entry.Detail.Length > 32768 ? entry.Detail[..32768] : entry.Detail;
+                }
+            }
+        }
+    }
+
     public static string DescribeCheck(PreservationCopy copy)
         => copy.CheckedUtc.Length == 0
             ? "No check recorded for this copy."
