@@ -120,6 +120,11 @@ public class EngineTests
             Assert.True(DateTimeOffset.TryParse(l.GetProperty("utc").GetString(), out _));
             Assert.NotEmpty(l.GetProperty("detail").GetString()!);
         });
+
+        // The card reads the same lines back: the last check of archive H1 failed.
+        var summary = VerificationHistory.Load(history).ForArchive("H1", DateTimeOffset.UtcNow, 30, true);
+        Assert.True(summary.NeedsAttention);
+        Assert.False(summary.Overdue);
     }
 
     [Fact]
@@ -191,6 +196,7 @@ public class EngineTests
         Assert.Equal((0, false), (code, settings.CheckForUpdates));
         Assert.True(File.Exists(settings.Path));
         Assert.False(Assert.Single((await Engine.RunAsync("settings")).Events.OfType<SettingsEvent>()).CheckForUpdates);
+        await Engine.RunAsync("settings", "--check-for-updates", "on");
     }
 
     [Fact]
