@@ -18,7 +18,17 @@ public partial class LicenseView : UserControl
     /// the release notes in the default browser.</summary>
     private void OnReleaseNotesRequested(object sender, RequestNavigateEventArgs e)
     {
-        Process.Start(new ProcessStartInfo { FileName = e.Uri.AbsoluteUri, UseShellExecute = true });
         e.Handled = true;
+        try
+        {
+            Process.Start(new ProcessStartInfo { FileName = e.Uri.AbsoluteUri, UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            // No browser could be started: the address is named instead of failing silently.
+            System.Windows.MessageBox.Show(
+                $"ArchiveHive could not open your web browser ({ex.Message}). The release notes are at:\n\n{e.Uri.AbsoluteUri}",
+                "Release notes", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+        }
     }
 }
