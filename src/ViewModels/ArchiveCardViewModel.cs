@@ -93,8 +93,8 @@ public sealed class ArchiveCardViewModel : ObservableObject
         // Enabled only once Apply has read a non-empty archive id.
         PreservationCommand = new RelayCommand(
             () => _library.OpenPreservation(this), () => ArchiveId.Length > 0);
-        // This runs last because Apply raises ResumeCommand's CanExecuteChanged. Before the
-        // commands are built, that command is still null.
+        // This runs last because Apply raises the commands' CanExecuteChanged. Before the
+        // commands are built, they are still null.
         Apply(info);
     }
 
@@ -369,9 +369,11 @@ public sealed class ArchiveCardViewModel : ObservableObject
         // A null name tells bindings that every property may have changed. That covers computed
         // ones such as StatusText, DetailText and SizeText, which have no setters of their own.
         OnPropertyChanged(null);
-        // Resume is enabled from IsResumable, which Apply has just replaced, so its enabled state
-        // is re-queried here.
+        // Resume and Extract files are enabled from IsResumable, and Preservation from ArchiveId,
+        // which Apply has just replaced, so their enabled state is re-queried here.
         ResumeCommand.RaiseCanExecuteChanged();
+        ExtractFilesCommand.RaiseCanExecuteChanged();
+        PreservationCommand.RaiseCanExecuteChanged();
     }
 
     internal static void OpenPath(string path)

@@ -516,7 +516,7 @@ public partial class LibraryViewModel
         var args = new List<string> { "resume", card.ArchiveDir };
         // A full rescan, not a card refresh: a resumed capture that completes can move from a
         // standalone card into a group of copies.
-        _startJob("Resume — " + card.TitleText, args, _ => _ = ScanAsync());
+        _startJob("Resume — " + card.TitleText, args, finished => _ = ScanAsync());
     }
 
     public void StartExtract(ArchiveCardViewModel card)

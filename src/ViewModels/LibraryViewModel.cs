@@ -279,7 +279,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         }
         var arguments = ScheduledTaskManager.BuildArgumentList(
             folders, _settings.VerificationHistoryPath, VerificationFull, VerificationRepair);
-        _startJob("Run the missed check", arguments, _ => _ = ScanAsync());
+        _startJob("Run the missed check", arguments, finished => _ = ScanAsync());
     }
 
     /// <summary>The one sentence the backup app has to get right: does anything need a human, and why.</summary>
@@ -589,6 +589,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         OnPropertyChanged(nameof(HasRoots));
         OnPropertyChanged(nameof(ShowScheduleCard));
         SearchCommand.RaiseCanExecuteChanged();
+        CheckAllCopiesCommand.RaiseCanExecuteChanged();
         EnableScheduleCommand.RaiseCanExecuteChanged();
         if (VerificationScheduleEnabled)
         {
