@@ -376,6 +376,21 @@ public sealed class ArchiveCardViewModel : ObservableObject
         PreservationCommand.RaiseCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Sets the check state from the archive's verification history
+    /// (<see cref="VerificationHistory.ForArchive"/>).
+    /// </summary>
+    public void ApplyVerificationHistory(VerificationSummary summary)
+    {
+        EverChecked = summary.EverChecked;
+        NeedsAttention = summary.NeedsAttention;
+        LastCheckedText = summary.LastCheckedText;
+        LastOutcomeText = summary.LastOutcomeText;
+        AttentionAgeText = LibraryViewModel.DescribeUnresolvedSince(summary.AttentionSince, summary.FailedChecks);
+        VerificationText = summary.VerificationText;
+        VerificationOverdue = summary.Overdue;
+    }
+
     internal static void OpenPath(string path)
     {
         // UseShellExecute lets the shell open a folder or a document such as RECOVERY.md with its
