@@ -39,6 +39,15 @@ public class VerificationHistoryTests
         Assert.Null(passed.AttentionSince);
         Assert.Equal("Checked 20 March 2026. Healthy.", passed.LastCheckedText);
 
+        File.AppendAllLines(path,
+        [
+            Line("2026-03-21T10:00:00Z", "B", "failed", archive: @"D:\copy-a"),
+            Line("2026-03-22T10:00:00Z", "B", "passed", archive: @"E:\copy-b"),
+        ]);
+        var oneCopyFailing = VerificationHistory.Load(path).ForArchive("B", march12.AddDays(11), 30, true);
+        Assert.True(oneCopyFailing.NeedsAttention);
+        Assert.Equal(new DateTimeOffset(2026, 3, 21, 10, 0, 0, TimeSpan.Zero), oneCopyFailing.AttentionSince);
+
         Assert.False(history.ForArchive("C", march12, 30, true).EverChecked);
         Assert.False(VerificationHistory.Load(path + ".missing").ForArchive("A", march12, 30, true).EverChecked);
     }

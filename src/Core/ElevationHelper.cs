@@ -10,6 +10,9 @@ namespace DriveArchiverGui.Core;
 /// </summary>
 public static class ElevationHelper
 {
+    /// <summary>Set once the elevated replacement has started and this instance is shutting down.</summary>
+    public static bool Restarting { get; private set; }
+
     public static bool IsElevated()
     {
         // Checks the Administrator role of the current token. Under UAC a filtered token reports
@@ -40,6 +43,7 @@ public static class ElevationHelper
             {
                 // Shutdown runs only when Process.Start returns a process. If the elevated start
                 // fails, the app stays open.
+                Restarting = true;
                 System.Windows.Application.Current.Shutdown();
             }
         }

@@ -132,9 +132,12 @@ public sealed class JobProgressAggregator
     /// The latest ~1000 log lines: LogEvents, unparseable output lines, and
     /// any pre-`hello` StderrEvents (stderr seen before the CLI handshake is
     /// treated as a crash trace worth showing; post-hello stderr is not
-    /// recorded here — the caller gets it directly from CliJob.Events).
+    /// recorded here — Apply returns false for it and the caller shows it).
     /// </summary>
     public List<string> LogTail { get; } = [];
+
+    /// <summary>Every line ever added to <see cref="LogTail"/>, including those trimmed since.</summary>
+    public long LogLinesAdded { get; private set; }
 
     public string ToolVersion { get; private set; } = "";
 
@@ -178,7 +181,7 @@ public sealed class JobProgressAggregator
     /// <summary>
     /// Fold one event into the aggregate. Returns true if <paramref name="e"/>
     /// changed state; false for an unknown event type or for stderr after
-    /// hello, which is deliberately dropped.
+    /// hello, which is left out of the log tail for the caller to show.
     /// </summary>
     public bool Apply(CliEvent e)
     {
@@ -269,8 +272,8 @@ public sealed class JobProgressAggregator
             case StderrEvent stderr:
                 if (_sawHello)
                 {
-                    // Not recorded in LogTail after hello; the caller's
-                    // "show stderr" affordance reads CliJob.Events directly.
+                    // Not recorded in LogTail after hello; the caller
+                    // shows it in its live log.
                     return false;
                 }
                 AppendLog(stderr.Line);
@@ -376,6 +379,7 @@ public sealed class JobProgressAggregator
     private void AppendLog(string line)
     {
         LogTail.Add(line);
+        LogLinesAdded++;
         if (LogTail.Count > MaxLogLines)
         {
             // Removes the oldest lines, so the tail keeps the newest 1000.

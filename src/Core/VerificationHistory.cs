@@ -66,7 +66,8 @@ public sealed class VerificationHistory
     }
 
     /// <summary>
-    /// The archive's last finished check, the run of failed checks since the last one that passed,
+    /// The archive's last finished check (a copy folder's newest failed one before any passed), the
+    /// run of that copy's failed checks since its last one that passed,
     /// and whether the schedule has missed it: more calendar days (UTC) since the last check than
     /// the schedule's interval.
     /// </summary>
@@ -78,8 +79,10 @@ public sealed class VerificationHistory
         {
             return new VerificationSummary(null, "", "", null, 0, false, "No scheduled verification history.");
         }
-        var last = checks[^1];
-        var failing = checks.Skip(checks.FindLastIndex(e => e.Outcome == "passed") + 1).ToList();
+        // Each copy folder's newest check counts: the archive needs attention while any of them failed.
+        var last = checks.LastOrDefault(e => e.Outcome == "failed" && checks.FindLast(c => c.Archive == e.Archive) == e) ?? checks[^1];
+        var ofCopy = checks.FindAll(e => e.Archive == last.Archive);
+        var failing = ofCopy.Skip(ofCopy.FindLastIndex(e => e.Outcome == "passed") + 1).ToList();
         bool overdue = scheduleEnabled && (now.UtcDateTime.Date - last.Utc.UtcDateTime.Date).Days > everyDays;
         return new VerificationSummary(
             last.Utc, last.Outcome, last.Detail, failing.FirstOrDefault()?.Utc, failing.Count, overdue,

@@ -188,9 +188,10 @@ public sealed class ArchiveWizardViewModel : ObservableObject
         {
             // Chunk size and redundancy are passed to doctor, which checks file-size compatibility
             // and free space. Changing either invalidates earlier results. The zstd settings are
-            // not passed to doctor, so changing them does not.
-            if (SetProperty(ref _chunkGib, Math.Max(1, value)))
-                InvalidatePreflight();
+            // not passed to doctor, so changing them does not. A check still running is run again.
+            if (!SetProperty(ref _chunkGib, Math.Max(1, value))) return;
+            InvalidatePreflight();
+            if (PreflightRunning) _preflightRerunRequested = true;
         }
     }
 
@@ -209,6 +210,7 @@ public sealed class ArchiveWizardViewModel : ObservableObject
             // Values are clamped to 1..MaxPar2Redundancy. Setting 0 stores 1, and 150 stores 100.
             if (!SetProperty(ref _par2Redundancy, NormalizePar2Redundancy(value))) return;
             InvalidatePreflight();
+            if (PreflightRunning) _preflightRerunRequested = true;
             OnPropertyChanged(nameof(EstimateText));
             OnPropertyChanged(nameof(RecoveryDataGuidance));
         }

@@ -529,19 +529,17 @@ public sealed partial class JobViewModel : ObservableObject
 
     private void ApplyOnUiThread(CliEvent e)
     {
-        // The tail count is taken before Apply so a newly added log line can be detected. An event
-        // Apply rejects changes nothing on screen.
-        int logBefore = _agg.LogTail.Count;
-        if (!_agg.Apply(e)) return;
-
-        // The live strip is capped; trim the oldest entries on the UI thread.
-        if (_agg.LogTail.Count > logBefore)
+        // The count of lines ever added is taken before Apply so a newly added log line can be
+        // detected, also once the capped tail no longer grows. An event Apply rejects changes
+        // nothing on screen, except stderr after hello, which only the live log shows.
+        long logBefore = _agg.LogLinesAdded;
+        if (!_agg.Apply(e))
         {
-            // The newest tail line is appended, and the live list keeps at most 1000 lines by
-            // dropping the oldest.
-            LogLines.Add(_agg.LogTail[^1]);
-            while (LogLines.Count > 1000) LogLines.RemoveAt(0);
+            if (e is StderrEvent stderr) AddLogLine(stderr.Line);
+            return;
         }
+
+        if (_agg.LogLinesAdded > logBefore) AddLogLine(_agg.LogTail[^1]);
 
         if (e is PhaseEvent) SyncPhases();
         // Any capture state report ends a pending pause, whether it reports paused or not.
@@ -551,6 +549,13 @@ public sealed partial class JobViewModel : ObservableObject
         PauseCommand.RaiseCanExecuteChanged();
         ResumeCommand.RaiseCanExecuteChanged();
         RaiseAll();
+    }
+
+    // The newest line is appended, and the live list keeps at most 1000 lines by dropping the oldest.
+    private void AddLogLine(string line)
+    {
+        LogLines.Add(line);
+        while (LogLines.Count > 1000) LogLines.RemoveAt(0);
     }
 
     // Rebind by name instead of recomputing completion from the display order.

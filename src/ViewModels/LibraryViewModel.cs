@@ -1003,8 +1003,15 @@ public sealed partial class LibraryViewModel : ObservableObject
             return;
         }
         // Undo restores every retired copy of the archive at once.
-        if (_settings.RetiredArchiveCopies.Remove(card.ArchiveId))
+        if (_settings.RetiredArchiveCopies.Remove(card.ArchiveId, out var retired))
         {
+            // Back among the known copies, so they are counted, and reported missing, again.
+            if (!_settings.KnownArchiveCopies.TryGetValue(card.ArchiveId, out var known))
+            {
+                known = [];
+                _settings.KnownArchiveCopies[card.ArchiveId] = known;
+            }
+            known.AddRange(retired.Where(p => !known.Contains(p, StringComparer.OrdinalIgnoreCase)));
             _settings.Save();
             _ = ScanAsync();
         }

@@ -36,10 +36,15 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The gate App's close request uses too: a running job or query, or a wizard in progress, is
-    /// never cut off, and an open dialog gets the focus instead.
+    /// never cut off, and an open dialog gets the focus instead. The program's own shutdown for
+    /// the administrator restart is not gated: WPF closes the window then whatever the answer.
     /// </summary>
     private void OnClosing(object? sender, CancelEventArgs e)
     {
+        if (ElevationHelper.Restarting)
+        {
+            return;
+        }
         var model = (MainViewModel)DataContext;
         var dialogs = Application.Current.Windows.OfType<Window>()
             .Where(w => w != this && w is not HelpWindow && w.IsVisible).ToList();
