@@ -128,20 +128,30 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task Search_FindsACataloguedFileWithEveryCopyAsAReplica()
+    public async Task Search_FindsACataloguedFileWithEveryCopyAsAReplica_TheMatchedOneFirst()
     {
         var (first, second) = (Engine.NewFolder(), Engine.NewFolder());
         var dir = MakeArchive(first, "S1", "photos/cat.jpg", "docs/letter.txt");
-        Assert.Equal(0, (await Engine.RunAsync("index-image", dir)).ExitCode);
         var copy = CopyArchive(dir, second, damage: false);
+        Assert.Equal(0, (await Engine.RunAsync("index-image", copy)).ExitCode);
 
         var (events, code) = await Engine.RunAsync("search", "--root", first, "--root", second, "--query", "CAT", "--limit", "500");
         var file = Assert.Single(events.OfType<FileEvent>());
         Assert.Equal((0, "S1", "photos/cat.jpg", "intact", "Photos S1"), (code, file.ArchiveId, file.Path, file.State, file.ArchiveLabel));
         Assert.Equal((ulong)"contents of photos/cat.jpg".Length, file.Size);
-        Assert.Equal([dir, copy], file.Replicas);
+        Assert.Equal([copy, dir], file.Replicas); // the matched copy, which holds the catalogue, first
         var result = Result(events, "search");
         Assert.Equal((1, false), (result.GetProperty("total_matches").GetInt32(), result.GetProperty("truncated").GetBoolean()));
+    }
+
+    [Fact]
+    public async Task ExtractFilesAndIndexImage_RefuseADamagedImage()
+    {
+        var damaged = CopyArchive(MakeArchive(Engine.NewFolder(), "D1", "a.txt"), Engine.NewFolder(), damage: true);
+        var folder = Engine.NewFolder();
+        Assert.NotEqual(0, (await Engine.RunAsync("extract-files", damaged, folder, "a.txt")).ExitCode);
+        Assert.NotEqual(0, (await Engine.RunAsync("index-image", damaged)).ExitCode);
+        Assert.False(File.Exists(Path.Combine(folder, "a.txt")) || File.Exists(Path.Combine(damaged, "files.tsv")));
     }
 
     [Fact]
