@@ -78,6 +78,16 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task AnEndedJob_TakesCancelPauseAndResumeQuietly()
+    {
+        var job = Engine.Runner.Start(["list-drives"]);
+        await foreach (var _ in job.Events.ReadAllAsync()) { }
+        Assert.Equal(0, await job.Completion);
+        job.RequestCancel();
+        Assert.Equal((true, false, false), (job.HasExited, job.RequestPause(), job.RequestResume()));
+    }
+
+    [Fact]
     public async Task Info_GivesWhatTheCardsRead_ForAFinishedAndAnUnfinishedArchive()
     {
         var dir = MakeArchive(Engine.NewFolder(), "I1", "a.txt");

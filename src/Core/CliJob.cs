@@ -55,7 +55,23 @@ public sealed class CliJob
     public Task<int> Completion { get; }
 
     public int ProcessId => _process.Id;
-    public bool HasExited => _process.HasExited;
+    /// <summary>
+    /// True also once FinishAsync has disposed the process, when Process.HasExited itself throws.
+    /// </summary>
+    public bool HasExited
+    {
+        get
+        {
+            try
+            {
+                return _process.HasExited;
+            }
+            catch (InvalidOperationException)
+            {
+                return true;
+            }
+        }
+    }
     public bool CancelRequested
     {
         get { lock (_cancelLock) return _cancelRequested; }
@@ -76,7 +92,7 @@ public sealed class CliJob
     /// </summary>
     private bool SignalControlEvent(string action)
     {
-        if (_process.HasExited)
+        if (HasExited)
         {
             return false;
         }
@@ -179,7 +195,7 @@ public sealed class CliJob
             _cancelRequested = true;
         }
 
-        if (_process.HasExited)
+        if (HasExited)
         {
             return;
         }
