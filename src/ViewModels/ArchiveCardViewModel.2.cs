@@ -418,9 +418,21 @@ public sealed class ArchiveCardViewModel : ObservableObject
     /// Shell execution lets the operating system choose the handler, so a folder opens in the file
     /// explorer and a .md file opens in its associated program.
     /// </summary>
-    internal static void OpenPath(string path) =>
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
+    internal static void OpenPath(string path)
+    {
+        try
         {
-            UseShellExecute = true
-        });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
+            {
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
+        {
+            // A missing file, or a folder on a drive that is not connected, is reported instead of
+            // escaping the command.
+            MessageBox.Show($"ArchiveHive could not open {path} ({ex.Message}).", "Open",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
 }

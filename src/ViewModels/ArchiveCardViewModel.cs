@@ -393,13 +393,24 @@ public sealed class ArchiveCardViewModel : ObservableObject
 
     internal static void OpenPath(string path)
     {
-        // UseShellExecute lets the shell open a folder or a document such as RECOVERY.md with its
-        // associated program. Without it, the path would be started as an executable.
-        Process.Start(new ProcessStartInfo
+        try
         {
-            FileName = path,
-            UseShellExecute = true
-        });
+            // UseShellExecute lets the shell open a folder or a document such as RECOVERY.md with its
+            // associated program. Without it, the path would be started as an executable.
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = path,
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
+        {
+            // A missing file, or a folder on a drive that is not connected, is reported instead of
+            // escaping the command.
+            MessageBox.Show(
+                $"ArchiveHive could not open {path} ({ex.Message}).", "Open",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>

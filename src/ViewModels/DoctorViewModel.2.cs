@@ -234,6 +234,7 @@ public sealed class DoctorViewModel : ObservableObject
     public async Task RunAsync(int? driveNumber = null, string? outDir = null)
     {
         IsRunning = true;
+        RunCommand.RaiseCanExecuteChanged();
         Busy.Start("Running checks…", "A slow or failing drive can take about 15 seconds to answer.");
         try
         {

@@ -60,8 +60,9 @@ public sealed class DoctorViewModel : ObservableObject
     public async Task RunAsync(int? driveNumber, string? outDir)
     {
         // Set on the calling thread before any await. The command's canExecute reads it to block a
-        // second run.
+        // second run, and is re-queried here for a scoped run that did not start from the command.
         IsRunning = true;
+        RunCommand.RaiseCanExecuteChanged();
         Busy.Start("Running checks…", "A slow or failing drive can take about 15 seconds to answer.");
         try
         {

@@ -128,7 +128,18 @@ public sealed partial class JobViewModel : ObservableObject
         // Shell execute opens a folder path in the desktop's file browser rather than trying to
         // run it.
         if (ResultFolder is { } folder)
-            Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                // The folder may have been moved or deleted, or be on a drive that is gone.
+                MessageBox.Show($"ArchiveHive could not open {folder} ({ex.Message}).", "Open folder",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
     }
 
     /// <summary>

@@ -106,9 +106,21 @@ public sealed partial class JobViewModel : ObservableObject
     {
         var folder = ResultFolder;
         if (folder == null) return;
-        // UseShellExecute hands the folder to the shell to open. Without it, Process.Start would
-        // try to run the folder as a program.
-        Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
+        try
+        {
+            // UseShellExecute hands the folder to the shell to open. Without it, Process.Start would
+            // try to run the folder as a program.
+            Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            // The folder may have been moved or deleted, or be on a drive that is gone.
+            System.Windows.MessageBox.Show(
+                $"ArchiveHive could not open {folder} ({ex.Message}).",
+                "Open folder",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
+        }
     }
 
     private static void OpenResourceMonitor()

@@ -29,6 +29,8 @@ public sealed class LibraryViewModel : ObservableObject
     /// </summary>
     private readonly Action<string, IReadOnlyList<string>, Action<JobViewModel>?> _startJob;
     private bool _isScanning;
+    /// <summary>Bumped by each scan, so only the newest of overlapping scans shows its result.</summary>
+    private int _scanGeneration;
     private bool _isSearching;
     private bool _isScheduling;
     private int _verificationEveryDays;
@@ -527,14 +529,20 @@ public sealed class LibraryViewModel : ObservableObject
     /// <summary>The root a seen path sits under, so its disconnection can be named in
     /// human terms rather than as a path ending again.</summary>
     private string? RootOf(string path)
-        => Roots.FirstOrDefault(root => path.StartsWith(root, StringComparison.OrdinalIgnoreCase));
+        => Roots.FirstOrDefault(root => IsWithin(path, root));
+
+    /// <summary>The root itself or a path inside it; a sibling whose name only starts with the
+    /// root's name is not inside it.</summary>
+    private static bool IsWithin(string path, string root)
+        => path.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+        && (path.Length == root.Length || Path.EndsInDirectorySeparator(root) || Path.EndsInDirectorySeparator(path[..(root.Length + 1)]));
 
     /// <summary>
     /// A known copy under a folder that is no longer watched is neither away nor gone: the user
     /// stopped watching it.
     /// </summary>
     private bool IsUnderARegisteredRoot(string path)
-        => Roots.Any(root => path.StartsWith(root, StringComparison.OrdinalIgnoreCase));
+        => Roots.Any(root => IsWithin(path, root));
 
     /// <summary>
     /// A directory counts as an archive if it has a finished manifest or an in-progress capture
@@ -595,7 +603,9 @@ public sealed class LibraryViewModel : ObservableObject
     /// grouping folders several levels deep may be added directly.</summary>
     public async Task ScanAsync()
     {
-        // IsScanning disables Rescan. The finally block turns both back off, whatever happens.
+        // IsScanning disables Rescan. The finally block of the newest scan turns both back off,
+        // whatever happens.
+        int generation = ++_scanGeneration;
         IsScanning = true;
         Busy.Start("Scanning archive folders…", "Looking for archive directories under the registered folders.");
         RescanCommand.RaiseCanExecuteChanged();
@@ -657,6 +667,8 @@ public sealed class LibraryViewModel : ObservableObject
             DateTimeOffset now = DateTimeOffset.UtcNow;
             _dispatch(() =>
             {
+                // A scan started since this one read the folders later, so its result stands.
+                if (generation != _scanGeneration) return;
                 // The first scan of a library ArchiveHive did not create finds archives
                 // whose copies it has never heard of, and every page of its reassurance
                 // would otherwise be trusting an empty memory. One plain sentence, shown
@@ -694,7 +706,11 @@ public sealed class LibraryViewModel : ObservableObject
         finally
         {
             // Dispatched too, because the finally block may run off the UI thread.
-            _dispatch(() => { Busy.Stop(); IsScanning = false; RescanCommand.RaiseCanExecuteChanged(); });
+            _dispatch(() =>
+            {
+                if (generation != _scanGeneration) return;
+                Busy.Stop(); IsScanning = false; RescanCommand.RaiseCanExecuteChanged();
+            });
         }
     }
 
@@ -733,9 +749,9 @@ public sealed class LibraryViewModel : ObservableObject
             // And kept, so the card can retire them on request.
             card.MissingCopyPaths = gone;
         }
-        // The record becomes what was found plus what is only away. A copy reported as gone this
-        // time is not carried into the new record.
-        _settings.KnownArchiveCopies[card.ArchiveId] = found.Concat(offline).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // The record becomes what was found plus every copy remembered before, so a copy that is
+        // gone is reported at every scan until it is retired.
+        _settings.KnownArchiveCopies[card.ArchiveId] = found.Concat(known ?? new List<string>()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public static string DescribeOfflineCopies(IReadOnlyList<string> offline)
@@ -1139,7 +1155,7 @@ public sealed class LibraryViewModel : ObservableObject
             parts.Add($"{chunksFromCopies} damaged piece" + (chunksFromCopies == 1 ? " was" : "s were")
                     + " replaced from another copy");
         if (chunksFromRecoveryData > 0)
-            parts.Add($"{chunksFromRecoveryData} " + (chunksFromRecoveryData == 1 ? "was" : "were")
+            parts.Add($"{chunksFromRecoveryData} damaged piece" + (chunksFromRecoveryData == 1 ? " was" : "s were")
                     + " rebuilt from recovery data");
         return "Fixed. " + string.Join(", and ", parts) + $". All {copiesRepaired} {copyWord} of {archives} {archiveWord} "
              + "were checked afterwards and are healthy.";
@@ -1238,7 +1254,7 @@ public sealed class LibraryViewModel : ObservableObject
         // together.
         Reassurance = AttentionSummary.Length > 0 ? ""
             : DescribeReassurance(Archives.Count, Archives.Count(a => a.EverChecked),
-                Archives.Sum(a => a.ReplicaCount),
+                Archives.Where(a => a.EverChecked).Sum(a => a.ReplicaCount),
                 Archives.Where(a => a.EverChecked).Select(a => a.LastCheckedText).FirstOrDefault("")
                         .Replace("Checked ", "on ").Replace(". Healthy.", ""));
     }

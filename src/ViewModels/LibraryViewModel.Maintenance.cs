@@ -422,7 +422,7 @@ public partial class LibraryViewModel
         }
         if (chunksFromRecoveryData > 0)
         {
-            parts.Add($"{chunksFromRecoveryData} {(chunksFromRecoveryData == 1 ? "was" : "were")} rebuilt from recovery data");
+            parts.Add($"{chunksFromRecoveryData} damaged piece{(chunksFromRecoveryData == 1 ? " was" : "s were")} rebuilt from recovery data");
         }
         return "Fixed. " + string.Join(", and ", parts)
             + $". All {copiesRepaired} {copies} of {archives} {archivesWord} were checked afterwards and are healthy.";
@@ -548,7 +548,7 @@ public partial class LibraryViewModel
         Reassurance = AttentionSummary.Length > 0 ? "" : DescribeReassurance(
             Archives.Count,
             Archives.Count(a => a.EverChecked),
-            Archives.Sum(a => a.ReplicaCount),
+            Archives.Where(a => a.EverChecked).Sum(a => a.ReplicaCount),
             Archives.Where(a => a.EverChecked).Select(a => a.LastCheckedText).FirstOrDefault("")
                 ?.Replace("Checked ", "on ").Replace(". Healthy.", "") ?? "");
     }

@@ -25,6 +25,8 @@ public sealed partial class LibraryViewModel : ObservableObject
     private bool _verificationFull;
     private bool _verificationScheduleEnabled;
     private int _rootsGeneration;
+    /// <summary>Bumped by each scan, so only the newest of overlapping scans shows its result.</summary>
+    private int _scanGeneration;
     private bool _verificationRepair;
     private bool _hasOverdue;
     private string _searchQuery = "";
@@ -607,6 +609,7 @@ public sealed partial class LibraryViewModel : ObservableObject
         // Cached searches are dropped first, because a scan can change which archives the folders
         // hold.
         ClearSearchCache();
+        int generation = ++_scanGeneration;
         IsScanning = true;
         Busy.Start("Scanning archive folders…", "Looking for archive directories under the registered folders.");
         RescanCommand.RaiseCanExecuteChanged();
@@ -676,6 +679,11 @@ public sealed partial class LibraryViewModel : ObservableObject
             var now = DateTimeOffset.UtcNow;
             _dispatch(() =>
             {
+                // A scan started since this one read the folders later, so its result stands.
+                if (generation != _scanGeneration)
+                {
+                    return;
+                }
                 // The first arrival is the one worth stopping for: it is the moment somebody might be
                 // holding a backup disk they cannot afford to break, and every footnote and badge added
                 // here reads as one more thing to worry about. One explanation, fair to all of them.
@@ -715,6 +723,11 @@ public sealed partial class LibraryViewModel : ObservableObject
         {
             _dispatch(() =>
             {
+                // Scanning goes on while a newer scan is still running.
+                if (generation != _scanGeneration)
+                {
+                    return;
+                }
                 Busy.Stop();
                 IsScanning = false;
                 RescanCommand.RaiseCanExecuteChanged();
@@ -772,9 +785,9 @@ public sealed partial class LibraryViewModel : ObservableObject
             card.MissingCopyText = DescribeMissingCopies(gone);
             card.MissingCopyPaths = gone;
         }
-        // Seen and unreachable both mean a copy of this archive exists right here, so neither of them
-        // may also read as missing.
-        _settings.KnownArchiveCopies[card.ArchiveId] = card.ReplicaPaths.Concat(offline).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // The copies seen now join the remembered ones. A remembered copy stays until it is retired,
+        // so one that is gone is reported at every scan, not only the first.
+        _settings.KnownArchiveCopies[card.ArchiveId] = card.ReplicaPaths.Concat(known ?? new List<string>()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>
@@ -1018,7 +1031,15 @@ public sealed partial class LibraryViewModel : ObservableObject
     }
 
     private string? RootOf(string path) =>
-        Roots.FirstOrDefault(root => path.StartsWith(root, StringComparison.OrdinalIgnoreCase));
+        Roots.FirstOrDefault(root => IsWithin(path, root));
+
+    /// <summary>
+    /// The root itself or a path inside it. A sibling whose name only starts with the root's name,
+    /// such as D:\Archives-old beside D:\Archives, is not inside it.
+    /// </summary>
+    private static bool IsWithin(string path, string root) =>
+        path.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+        && (path.Length == root.Length || Path.EndsInDirectorySeparator(root) || Path.EndsInDirectorySeparator(path[..(root.Length + 1)]));
 
     /// <summary>
     /// A copy counts as known about only while a folder it lived in can still be checked. Treating a
@@ -1026,7 +1047,7 @@ public sealed partial class LibraryViewModel : ObservableObject
     /// also backwards: that is the case where the library cannot possibly know.
     /// </summary>
     private bool IsUnderARegisteredRoot(string path) =>
-        Roots.Any(root => path.StartsWith(root, StringComparison.OrdinalIgnoreCase));
+        Roots.Any(root => IsWithin(path, root));
 
     /// <summary>
     /// Either file is enough to mark a folder as an archive.

@@ -620,6 +620,8 @@ public sealed class LicenseViewModel : ObservableObject
         {
             UpdateCheckEvent? result = await QueryUpdateAsync().ConfigureAwait(false);
             SettingsEvent? settings = await QuerySettingsAsync(null).ConfigureAwait(false);
+            // Only an answer moves the last check; a status saying it could not check does not.
+            bool answered = result?.Status is "up-to-date" or "update-available";
 
             _dispatch(() =>
             {
@@ -627,14 +629,14 @@ public sealed class LicenseViewModel : ObservableObject
                 if (settings is not null)
                 {
                     // A failed attempt keeps the last recorded check.
-                    LastUpdateCheck = result is not null || settings.LastUpdateCheck.Length > 0
-                        ? result is not null ? DateTimeOffset.Now.ToLocalTime().ToString("g") : settings.LastUpdateCheck
+                    LastUpdateCheck = answered || settings.LastUpdateCheck.Length > 0
+                        ? answered ? DateTimeOffset.Now.ToLocalTime().ToString("g") : settings.LastUpdateCheck
                         : "check failed";
                 }
                 else
                 {
                     // Without settings there is no stored time to fall back on.
-                    LastUpdateCheck = result is not null ? DateTimeOffset.Now.ToLocalTime().ToString("g") : "check failed";
+                    LastUpdateCheck = answered ? DateTimeOffset.Now.ToLocalTime().ToString("g") : "check failed";
                 }
             });
         }
