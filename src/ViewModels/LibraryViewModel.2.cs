@@ -1275,8 +1275,11 @@ public sealed class LibraryViewModel : ObservableObject
             DateTimeOffset.UtcNow, VerificationEveryDays, VerificationScheduleEnabled);
         _dispatch(() =>
         {
-            card.Apply(info);
-            card.ApplyVerificationHistory(historySummary);
+            // A scan while the job ran may have replaced the card; the one shown for this folder
+            // now is the one updated.
+            var shown = Archives.FirstOrDefault(c => string.Equals(c.ArchiveDir, card.ArchiveDir, StringComparison.OrdinalIgnoreCase)) ?? card;
+            shown.Apply(info);
+            shown.ApplyVerificationHistory(historySummary);
             UpdateLibrarySummary();
         });
     }

@@ -568,8 +568,11 @@ public partial class LibraryViewModel
             ArchiveCardViewModel.GetString(info.Raw, "archive_id"), DateTimeOffset.UtcNow, VerificationEveryDays, VerificationScheduleEnabled);
         _dispatch(() =>
         {
-            card.Apply(info);
-            card.ApplyVerificationHistory(summary);
+            // A scan while the job ran may have replaced the card; the one shown for this folder now
+            // is the one updated.
+            var shown = Archives.FirstOrDefault(c => string.Equals(c.ArchiveDir, card.ArchiveDir, StringComparison.OrdinalIgnoreCase)) ?? card;
+            shown.Apply(info);
+            shown.ApplyVerificationHistory(summary);
             UpdateLibrarySummary();
         });
     }
