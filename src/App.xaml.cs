@@ -41,7 +41,7 @@ public partial class App : Application
 
     // Inno Setup's InitializeSetup() checks this mutex to decide whether the
     // app is running; without a mutex the installer upgrades files under a
-    // live process. (A5-1, F-004.)
+    // live process.
     private static readonly IReadOnlyList<Mutex> InstallerGuards = CreateInstallerGuards();
 
     private static IReadOnlyList<Mutex> CreateInstallerGuards()
@@ -56,7 +56,7 @@ public partial class App : Application
         // namespace, so the privileged installer cannot see a guard from a
         // different session under either name. Hold both shapes at once:
         // * a bare name → WinSta0\Local\ArchiveHive.Process (per-session);
-        // * a Global\ name → the shared "Global\" namespace (A5-1).
+        // * a Global\ name → the shared "Global\" namespace.
         List<Mutex> acquired = new();
         foreach (string name in new[] { "ArchiveHive.Process", @"Global\ArchiveHive.Process" })
         {
@@ -71,8 +71,7 @@ public partial class App : Application
                 // Another user (e.g. a pinned task guarding the Global\ name)
                 // already owns a conflicting ACL. That guard still tells the
                 // installer "running" — the same blind spot the mutexes exist
-                // to close — so skip this name rather than dying at startup
-                // (as A5-1 did).
+                // to close — so skip this name rather than dying at startup.
             }
         }
 
@@ -83,8 +82,8 @@ public partial class App : Application
     }
 
     // The shell's Close+Kill path asks a running instance to close through this
-    // per-process safe event (schema 1.2, T-2). Like the mutex above, the
-    // handle is parked on the object the runtime never collects (A5-1).
+    // per-process safe event (schema 1.2). Like the mutex above, the
+    // handle is parked on the object the runtime never collects.
     private EventWaitHandle? _closeRequest;
     private RegisteredWaitHandle? _closeRequestWait;
 
@@ -109,7 +108,7 @@ public partial class App : Application
             return;
         }
 
-        // Load the remembered settings (A3-1, A3-4); a read warning is shown once
+        // Load the remembered settings; a read warning is shown once
         // the window is up.
         Core.AppSettings settings = Core.AppSettings.Load();
 
@@ -131,7 +130,7 @@ public partial class App : Application
     }
 
     // The same gate Alt+F4 opens: an activity or setup is never cut off, and a
-    // modal dialog gets focus instead (F-004, A2-5).
+    // modal dialog gets focus instead.
     private void ListenForCloseRequests()
     {
         try
@@ -142,8 +141,7 @@ public partial class App : Application
 
             // The OUT argument is what makes CreateEvent's
             // ERROR_ALREADY_EXISTS result observable; a pre-created event means
-            // a second instance must not service requests at all (schema 1.2,
-            // T-2).
+            // a second instance must not service requests at all (schema 1.2).
             _closeRequest = EventWaitHandleAcl.Create(
                 initialState: false,
                 EventResetMode.AutoReset,
@@ -175,8 +173,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             // Missing or undefined correlation state disables the request
-            // channel; the mutex and the shell's forced cleanup still stand
-            // (T-2 failure handling).
+            // channel; the mutex and the shell's forced cleanup still stand.
             _closeRequestWait?.Unregister(null);
             // The fields are cleared so that OnExit finds nothing to unregister.
             _closeRequestWait = null;

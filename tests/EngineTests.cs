@@ -9,7 +9,7 @@ namespace DriveArchiverGui.Tests;
 /// <summary>The stand-in engine's answers, read as the program's callers read them.</summary>
 public class EngineTests
 {
-    /// <summary>An archive folder as PLAN.md describes it: manifest.toml and a ZIP image.bin holding the named files.</summary>
+    /// <summary>An archive folder as the stand-in engine reads it: manifest.toml and a ZIP image.bin holding the named files.</summary>
     private static string MakeArchive(string parent, string id, params string[] files)
     {
         var dir = Path.Combine(parent, "archive-" + id);

@@ -12,7 +12,7 @@ using System.Text.Json.Serialization;
 public sealed class AppSettings
 {
     /// <summary>Set by <see cref="Load"/> if the file existed but could not be read —
-    /// the startup screen shows it instead of swallowing it (L17). Not persisted.</summary>
+    /// the startup screen shows it instead of swallowing it. Not persisted.</summary>
     [JsonIgnore]
     public string? LoadWarning { get; private set; }
 

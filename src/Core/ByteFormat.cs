@@ -1,7 +1,7 @@
 namespace DriveArchiverGui.Core;
 
 /// <summary>
-/// Human-readable byte sizes (review M5). Binary units (KiB/MiB/GiB — what tools
+/// Human-readable byte sizes. Binary units (KiB/MiB/GiB — what tools
 /// mean by the letter) — unambiguity over marketing.
 /// </summary>
 public static class ByteFormat
@@ -24,7 +24,7 @@ public static class ByteFormat
     }
 
     /// <summary>"12.00 MiB/s". Zero or negative (nothing measured yet) reads as
-    /// "—" rather than a misleading "0 B/s" (review M2/M5).</summary>
+    /// "—" rather than a misleading "0 B/s".</summary>
     public static string HumanRate(double bytesPerSecond)
         => bytesPerSecond <= 0 ? "—" : Human((ulong)bytesPerSecond) + "/s";
 }

@@ -158,7 +158,7 @@ public abstract record CliEvent
     /// <summary>
     /// Fallback helpers for forward-compatibility: a FUTURE CLI may omit a field
     /// this GUI build still displays, and the right behavior is the default
-    /// (empty string / 0 / empty list), never a dropped event (M4).
+    /// (empty string / 0 / empty list), never a dropped event.
     /// </summary>
     private protected static ulong GetUInt64(JsonElement e, string name)
         => e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.Number
