@@ -86,13 +86,13 @@ public static class ElevationHelper
                 throw new InvalidOperationException("The ArchiveHive application name could not be found.");
             }
 
-            var assembly = Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll");
-            if (!File.Exists(assembly))
+            var assemblyPath = Path.Combine(AppContext.BaseDirectory, assemblyName + ".dll");
+            if (!File.Exists(assemblyPath))
             {
                 throw new InvalidOperationException("The ArchiveHive application path could not be found.");
             }
 
-            arguments = QuoteArgument(assembly);
+            arguments = QuoteArgument(assemblyPath);
         }
         else
         {

@@ -28,9 +28,9 @@ public sealed class FileSearchResultViewModel
         BrowseArchiveCommand = new RelayCommand(() =>
         {
             // The first listed replica that exists and holds a manifest.toml is the one opened.
-            var imageRoot = ReplicaPaths.FirstOrDefault(replica =>
+            var archiveDir = ReplicaPaths.FirstOrDefault(replica =>
                 Directory.Exists(replica) && File.Exists(System.IO.Path.Combine(replica, "manifest.toml")));
-            if (imageRoot == null)
+            if (archiveDir == null)
             {
                 System.Windows.MessageBox.Show(
                     "None of this archive's folders are currently accessible. Reconnect the drive and try again.",
@@ -39,7 +39,7 @@ public sealed class FileSearchResultViewModel
                     System.Windows.MessageBoxImage.Information);
                 return;
             }
-            var browser = new FileBrowserWindow(imageRoot, ArchiveName)
+            var browser = new FileBrowserWindow(archiveDir, ArchiveName)
             {
                 Owner = System.Windows.Application.Current?.MainWindow
             };

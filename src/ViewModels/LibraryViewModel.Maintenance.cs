@@ -401,7 +401,7 @@ public partial class LibraryViewModel
             return "The check did not finish.";
         }
         // The copy/copies word depends on copiesRepaired alone.
-        string copies = copiesRepaired == 1 ? "copy" : "copies";
+        string copyWord = copiesRepaired == 1 ? "copy" : "copies";
         string archivesWord = archives == 1 ? "archive" : "archives";
         if (copiesFailed > 0)
         {
@@ -410,7 +410,7 @@ public partial class LibraryViewModel
         }
         if (chunksFromCopies == 0 && chunksFromRecoveryData == 0)
         {
-            string healthy = $"All {copiesRepaired} {copies} of {archives} {archivesWord} are healthy. Nothing needed repairing.";
+            string healthy = $"All {copiesRepaired} {copyWord} of {archives} {archivesWord} are healthy. Nothing needed repairing.";
             return singleCopyArchives > 0
                 ? healthy + $" {singleCopyArchives} of them has only one copy; a second copy somewhere else would let the two repair each other."
                 : healthy;
@@ -425,7 +425,7 @@ public partial class LibraryViewModel
             parts.Add($"{chunksFromRecoveryData} damaged piece{(chunksFromRecoveryData == 1 ? " was" : "s were")} rebuilt from recovery data");
         }
         return "Fixed. " + string.Join(", and ", parts)
-            + $". All {copiesRepaired} {copies} of {archives} {archivesWord} were checked afterwards and are healthy.";
+            + $". All {copiesRepaired} {copyWord} of {archives} {archivesWord} were checked afterwards and are healthy.";
     }
 
     private void ShowCheckAllResult(JobViewModel finished)
@@ -486,10 +486,10 @@ public partial class LibraryViewModel
         var args = new List<string> { command, archiveDir };
         if (command == "repair")
         {
-            foreach (var extra in replicaPaths.Skip(1))
+            foreach (var replica in replicaPaths.Skip(1))
             {
                 args.Add("--replica");
-                args.Add(extra);
+                args.Add(replica);
             }
         }
         // The same yardstick the library page uses for "not checked in" and "not checked recently",

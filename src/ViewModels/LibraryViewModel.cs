@@ -987,23 +987,23 @@ public sealed partial class LibraryViewModel : ObservableObject
             return;
         }
         // The list is shared with settings, so adding to it changes what gets saved.
-        if (!_settings.RetiredArchiveCopies.TryGetValue(card.ArchiveId, out var kept))
+        if (!_settings.RetiredArchiveCopies.TryGetValue(card.ArchiveId, out var retired))
         {
-            kept = [];
-            _settings.RetiredArchiveCopies[card.ArchiveId] = kept;
+            retired = [];
+            _settings.RetiredArchiveCopies[card.ArchiveId] = retired;
         }
         foreach (var path in card.MissingCopyPaths)
         {
-            if (!kept.Contains(path, StringComparer.OrdinalIgnoreCase))
+            if (!retired.Contains(path, StringComparer.OrdinalIgnoreCase))
             {
-                kept.Add(path);
+                retired.Add(path);
             }
         }
         // Out of the count of known copies as well, so the ball agrees with the text: a copy someone
         // has retired is a copy that is supposed to be gone, not one still to be found.
         if (_settings.KnownArchiveCopies.TryGetValue(card.ArchiveId, out var known))
         {
-            known.RemoveAll(p => kept.Contains(p, StringComparer.OrdinalIgnoreCase));
+            known.RemoveAll(p => retired.Contains(p, StringComparer.OrdinalIgnoreCase));
         }
         _settings.Save();
         _ = ScanAsync();
@@ -1068,7 +1068,7 @@ public sealed partial class LibraryViewModel : ObservableObject
     {
         // Only complete, non-resumable archives with an ID are grouped. Everything else gets a
         // card of its own. IDs are compared ignoring case, matching the added set.
-        var groups = new List<(IReadOnlyList<string>, ResultEvent)>();
+        var groups = new List<(IReadOnlyList<string> ReplicaPaths, ResultEvent Info)>();
         var added = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (dir, info) in items)
         {
@@ -1100,8 +1100,8 @@ public sealed partial class LibraryViewModel : ObservableObject
         }
 
         // Every group has at least one path, since a directory always matches its own ID, so
-        // Item1[0] exists.
-        groups.Sort((left, right) => StringComparer.OrdinalIgnoreCase.Compare(left.Item1[0], right.Item1[0]));
+        // ReplicaPaths[0] exists.
+        groups.Sort((left, right) => StringComparer.OrdinalIgnoreCase.Compare(left.ReplicaPaths[0], right.ReplicaPaths[0]));
         return groups;
     }
 }
