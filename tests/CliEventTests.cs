@@ -8,7 +8,7 @@ public class CliEventTests
     [Fact]
     public void TryParse_ReadsEachEventKindTheProgramReads()
     {
-        Assert.Equal(new HelloEvent("t", "1.2", 1, default).Version,
+        Assert.Equal("1.2",
             Assert.IsType<HelloEvent>(CliEvent.TryParse("""{"e":"hello","tool":"t","version":"1.2","protocol":1}""")).Version);
         Assert.Equal("boom", Assert.IsType<LogEvent>(CliEvent.TryParse("""{"e":"log","level":"error","msg":"boom"}""")).Message);
 

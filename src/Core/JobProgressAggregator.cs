@@ -192,7 +192,7 @@ public sealed class JobProgressAggregator
                 ToolVersion = hello.Version;
                 // Only protocol 1 is known. A higher number sets a flag but does not stop
                 // processing.
-                ProtocolTooNew = hello.Protocol > 1;
+                ProtocolTooNew = hello.Protocol > CliEvent.SupportedProtocol;
                 return true;
 
             case PhaseEvent phase:
@@ -368,7 +368,7 @@ public sealed class JobProgressAggregator
             // For example, 100 MB left at 2 MB/s gives an ETA of 50 s. When Done reaches or passes
             // Total, the ETA is cleared.
             Eta = TimeSpan.FromSeconds(
-                (double)(progress.Total - progress.Done) / BytesPerSecond);
+                (progress.Total - progress.Done) / BytesPerSecond);
         }
         else
         {

@@ -91,8 +91,8 @@ public sealed partial class JobViewModel : ObservableObject
             // value is not a JSON string is skipped, not returned.
             if (Result == null) return null;
             var raw = Result.Raw;
-            if (raw.TryGetProperty("archive_dir", out var capture) && capture.ValueKind == System.Text.Json.JsonValueKind.String)
-                return capture.GetString();
+            if (raw.TryGetProperty("archive_dir", out var archiveDir) && archiveDir.ValueKind == System.Text.Json.JsonValueKind.String)
+                return archiveDir.GetString();
             if (raw.TryGetProperty("archive", out var archive) && archive.ValueKind == System.Text.Json.JsonValueKind.String)
                 return archive.GetString();
             // Here output names a file, so its containing folder is what gets opened.
@@ -506,8 +506,7 @@ public sealed partial class JobViewModel : ObservableObject
         // touched inside _dispatch, on the UI thread.
         await foreach (var e in _job.Events.ReadAllAsync().ConfigureAwait(false))
         {
-            var captured = e;
-            _dispatch(() => ApplyOnUiThread(captured));
+            _dispatch(() => ApplyOnUiThread(e));
         }
 
         // Completion is awaited only after the channel is drained. Its dispatch is queued behind

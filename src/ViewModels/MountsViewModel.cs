@@ -68,8 +68,7 @@ public sealed class MountRowViewModel : ObservableObject
         {
             // Only the first present mount point is offered and opened.
             if (!CanOpenMountPoint) return "";
-            var points = PresentMountPoints;
-            return "Open " + points[0] + " in File Explorer";
+            return "Open " + PresentMountPoints[0] + " in File Explorer";
         }
     }
 
